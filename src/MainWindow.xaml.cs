@@ -185,9 +185,11 @@ namespace VetSkyInstaller
             catch (Exception ex)
             {
                 VetLogger.Log.Error(ex);
+                this.AddErrorMessage("Fehler: " + ex.Message + ". Bitte erneut versuchen");
             }
             finally
             {
+                ((Button)sender).IsEnabled = true;
                 btnCancel.IsEnabled = true;
             }
         }

@@ -93,7 +93,7 @@ namespace VetSkyInstaller
                 InstallDirectory = Path.Combine(Path.GetTempPath(), "VeteraSky{0FE2AFBF-3815-439A-AB4B-7E052A19084A}");
 
                 // Uninstall the connector setup before updating the setup
-                this.UninstallConnectorSetup(Path.Combine(this.InstallDirectory, this.SetupNameConnector));
+                await Task.Run(() => this.UninstallConnectorSetup(Path.Combine(this.InstallDirectory, this.SetupNameConnector)));
 
                 if (!Directory.Exists(InstallDirectory))
                     Directory.CreateDirectory(InstallDirectory);
@@ -215,6 +215,7 @@ namespace VetSkyInstaller
                 }
             };
             uninstallProcess.Start();
+            uninstallProcess.WaitForExit();
         }
 
         private string GetUninstallString(string msiName)

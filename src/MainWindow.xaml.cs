@@ -177,7 +177,7 @@ namespace VetSkyInstaller
 
                     SettingButtonAfterInstall();
 
-                    Thread.Sleep(2000);
+                    await Task.Delay(2000);
 
                     installerClosed();
                 }
@@ -351,6 +351,7 @@ namespace VetSkyInstaller
                     wc.Credentials = CredentialCache.DefaultNetworkCredentials;
                     Uri url = new Uri(DOWNLOAD_URL + "/" + SetupNameSynchronisation);
                     var data = wc.OpenRead(url);
+                    data.Close();
                     wc.DownloadFileCompleted += new AsyncCompletedEventHandler(wc_DownloadSynchronisationcomplet);
                     wc.DownloadProgressChanged += new DownloadProgressChangedEventHandler(wc_DownloadSynchronisationProgressChanged);
                     downloadingSynchroFile.Text = SetupNameSynchronisation + " wird runtergeladen";

@@ -200,8 +200,8 @@ namespace VetSkyInstaller
 
         private void UninstallConnectorSetup(string setupPath)
         {
-            var test = GetUninstallString("VeteraSky Connector");
-            if (string.IsNullOrEmpty(test))
+            var uninstallArguments = GetUninstallString("VeteraSky Connector");
+            if (string.IsNullOrEmpty(uninstallArguments))
                 return;
 
             Process uninstallProcess = new Process()
@@ -211,7 +211,7 @@ namespace VetSkyInstaller
                     UseShellExecute = false,
                     RedirectStandardError = true,
                     FileName = "msiexec.exe",
-                    Arguments = test
+                    Arguments = uninstallArguments
                 }
             };
             uninstallProcess.Start();

@@ -13,10 +13,8 @@ namespace VetSkyInstaller
 
         public static Process InstallLicService(string msiPath, string logPath)
         {
-            string args = "/quiet";
-
             var process = Process.Start("msiexec",
-                args + " /norestart /i \"" + msiPath + "\" " + "/log \"" + logPath + "\" " + "ALLUSERS=1");
+                "/quiet /norestart /i \"" + msiPath + "\" " + "/log \"" + logPath + "\" " + "ALLUSERS=1");
             process.WaitForExit();
             return process;
         }
